@@ -1,0 +1,7 @@
+namespace Lorrolor.Desktop.Core;
+public enum DocumentStagingDecision
+{
+    PassThrough,
+    PreserveOnly,
+    Stage
+}

@@ -1,0 +1,3 @@
+namespace Lorrolor.Desktop.Core;
+
+public sealed class ConnectionSettingsException(string message, Exception? inner = null) : IOException(message, inner);
