@@ -139,7 +139,14 @@ public sealed class MainWindow : Window
                 ReloadPage();
             }
         };
-        settings.Click += (_, _) => app.ShowDesktopSettings();
+        settings.Click += (_, _) =>
+        {
+            // The settings header names the remote Engine this window is connected to.
+            var remote = Connection.Kind == EngineConnectionKind.Remote;
+            T.ConnectionMode = remote ? DesktopConnectionMode.Remote : DesktopConnectionMode.Local;
+            T.AuthHost = remote ? Connection.Origin.Uri.Host : null;
+            app.ShowDesktopSettings();
+        };
         quit.Click += (_, _) => app.Quit();
         update.Click += (_, _) => app.ShowUpdates();
         uninstall.Click += (_, _) =>
@@ -348,7 +355,7 @@ public sealed class MainWindow : Window
                 phase = "localPortConflict";
             }
             if (error is DesktopHandshakeException failure &&
-                failure.Failure is not (DesktopHandshakeFailure.Cancelled or DesktopHandshakeFailure.TimedOut)) {
+                failure.Failure is not DesktopHandshakeFailure.Timeout) {
                 phase = "handshakeError";
             }
             log?.Failure(phase, error);

@@ -109,7 +109,7 @@ public sealed partial class TrustedWebView : IDisposable
         using StreamReader reader = new(resource);
         string source = await reader.ReadToEndAsync(token);
         string version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
-        string config = JsonSerializer.Serialize(new { origin = connection.Origin.Value, nonce, windowId = windowId.ToString(), version, mode = connection.Kind == EngineConnectionKind.ManagedLocal ? "local" : "remote", presentationMode = compact ? "compact" : "standard", browser = browserAvailable });
+        string config = JsonSerializer.Serialize(new { origin = connection.Origin.Value, nonce, windowId = windowId.ToString(), version, mode = connection.Kind == EngineConnectionKind.Local ? "local" : "remote", presentationMode = compact ? "compact" : "standard", browser = browserAvailable });
         string registration = await web.AddScriptToExecuteOnDocumentCreatedAsync(source.Replace("__LORROLOR_CONFIG__", config, StringComparison.Ordinal)).WaitAsync(token);
         this.registration = registration;
     }
@@ -177,14 +177,14 @@ public sealed partial class TrustedWebView : IDisposable
         if (disposed || !hasConnectedDocument || !owner.IsCurrent(this) || environment is null || !Trusted(e.Request.Uri))
             return;
         DocumentStagingDecision decision = navigationStaging.Decide(e.Request.Method, e.Request.Uri);
-        if (decision == DocumentStagingDecision.Ignore) return;
+        if (decision == DocumentStagingDecision.PassThrough) return;
         e.Response = environment.CreateWebResourceResponse(null, 204, "No Content", "Cache-Control: no-store\r\n");
         string target = e.Request.Uri;
         long requestedEpoch = epoch;
         _ = owner.Dispatcher.InvokeAsync(async () =>
         {
             if (disposed || epoch != requestedEpoch || !owner.IsCurrent(this)) return;
-            if (decision == DocumentStagingDecision.Navigate)
+            if (decision == DocumentStagingDecision.Stage)
                 await owner.NavigatePageAsync(this, target, requestedEpoch);
             else owner.PageFailed(this);
         });
@@ -206,7 +206,7 @@ public sealed partial class TrustedWebView : IDisposable
         ready = valid;
         if (!ready)
         {
-            loaded.TrySetException(certificateRejected ? new DesktopHandshakeException(DesktopHandshakeFailure.Certificate) : new InvalidOperationException("Engine navigation failed."));
+            loaded.TrySetException(certificateRejected ? new DesktopHandshakeException(DesktopHandshakeFailure.SecureConnection) : new InvalidOperationException("Engine navigation failed."));
             owner.PageFailed(this, certificateRejected ? "secureConnection" : null);
             return;
         }

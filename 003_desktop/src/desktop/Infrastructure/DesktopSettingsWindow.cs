@@ -63,7 +63,7 @@ internal sealed class DesktopSettingsWindow : Window
 
         var language = new ComboBox
         {
-            ItemsSource = Localization.Locales.Select(locale => t[locale.LabelKey]).ToArray(),
+            ItemsSource = Localization.LanguageNames,
             SelectedIndex = Array.IndexOf(Localization.Locales, t.Locale)
         };
         panel.Children.Add(new TextBlock { Text = t["language"], Margin = new Thickness(0, 12, 0, 4) });

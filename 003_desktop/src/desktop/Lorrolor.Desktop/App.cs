@@ -206,7 +206,7 @@ public partial class App
     public EngineConnection InitialConnection =>
         WindowsDevelopmentClient.Policy?.Connection ??
         Store?.DefaultConnection ??
-        fallback ??= EngineConnection.Create("Local", EngineConnectionKind.Local, "http://localhost:9700", null);
+        (fallback ??= EngineConnection.Create("Local", EngineConnectionKind.Local, "http://localhost:9700", null));
 
     public void OpenWindow(EngineConnection? connection = null, bool compact = false)
     {
@@ -286,7 +286,7 @@ public partial class App
         }
         if (settings is not null) { settings.Activate(); return; }
         Preferences = new DesktopPreferencesStore(Path.Combine(DataRoot, "desktop-settings.json"));
-        settings = new DesktopSettingsWindow(this);
+        settings = new DesktopSettingsWindow(this, Text);
         try { settings.ShowDialog(); } finally { settings = null; }
     }
 

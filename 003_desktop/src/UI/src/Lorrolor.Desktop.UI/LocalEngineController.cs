@@ -25,7 +25,7 @@ internal static class LocalEngineController
     public static string DefaultDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "lorrolor");
 
-    public static LocalEngineBinding ResolveDefault(EngineConnection connection)
+    public static LocalEngineBinding? ResolveDefault(EngineConnection connection)
         => DefaultLocalEngine.Resolve(
             connection,
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),

@@ -421,7 +421,7 @@ public sealed class ConnectionManagerWindow : Window
             editing = null;
             if (previous is null)
             {
-                var failure = await main.ConnectAsync(saved, replace: true);
+                var failure = await main.ConnectAsync(saved, confirm: true);
                 if (closed)
                 {
                     return;
@@ -447,7 +447,7 @@ public sealed class ConnectionManagerWindow : Window
         }
         await Run(async _ =>
         {
-            var failure = await main.ConnectAsync(connection, replace: true);
+            var failure = await main.ConnectAsync(connection, confirm: true);
             if (closed)
             {
                 return;
