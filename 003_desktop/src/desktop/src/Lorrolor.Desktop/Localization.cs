@@ -16,6 +16,8 @@ public sealed class Localization
     readonly string preferencePath;
     public event Action? Changed;
     public string Locale { get; private set; }
+    public DesktopConnectionMode ConnectionMode { get; set; }
+    public string? AuthHost { get; set; }
     public Localization(string dataRoot)
     {
         preferencePath = Path.Combine(dataRoot, "locale.txt");
@@ -29,6 +31,7 @@ public sealed class Localization
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
     public string this[string key] => messages[key][Array.IndexOf(Locales, Locale)];
+    public string Format(string key, params object?[] args) => string.Format(CultureInfo.GetCultureInfo(Locale), this[key], args);
     public string Recovery(string key) => recoveryMessages[Locale][key];
     public void SetLocale(string locale)
     {
@@ -46,3 +49,5 @@ public sealed class Localization
         return Locales.Contains(language) ? language : "en";
     }
 }
+
+public enum DesktopConnectionMode { Local, Remote }
