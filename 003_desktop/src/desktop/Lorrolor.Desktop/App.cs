@@ -49,6 +49,7 @@ public partial class App
     internal bool IsQuitting => quitting;
     internal CancellationToken Lifetime => lifetime.Token;
     internal Velopack.UpdateInfo? AvailableUpdate { get; private set; }
+    internal DesktopUpdateStatus Update { get; } = new();
 
     internal void RememberWindowsForUpdate()
     {
@@ -171,14 +172,17 @@ public partial class App
         try
         {
             if (Preferences is not { Writable: true, Value.CheckForUpdates: true }) return;
+            Update.Set(new(DesktopUpdatePhase.Checking));
             var update = await DesktopUpdateClient.CheckAsync(lifetime.Token);
             if (quitting) return;
             AvailableUpdate = update;
+            if (!UpdateApplying) Update.Set(DesktopUpdateState.Checked(update is null ? null : DesktopUpdateClient.TargetVersion(update)));
             NotifyStoreChanged();
         }
-        catch (Exception)
+        catch (Exception error)
         {
             // Update discovery is opportunistic and must not affect window use.
+            if (!quitting && !UpdateApplying) Update.Set(DesktopUpdateState.CheckFailed(error));
         }
     }
 

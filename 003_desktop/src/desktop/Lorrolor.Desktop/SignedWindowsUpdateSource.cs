@@ -1,5 +1,7 @@
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Velopack;
 using Velopack.Logging;
@@ -14,7 +16,15 @@ internal sealed partial class SignedWindowsUpdateSource : IUpdateSource
     private const string Modulus =
         "uGQehM2A7B7skKZx7y4flEnMZllxBh8DCt4jFlXaQw6-7aXpTjAOWM2m8io-hoxbQU3Vd5ig6ftzeXl5N4rXXt-vQz_qRSD-TdSfabpuqZZiJrz7iI2FncEIBO3mkAOMU0zeXhoJTzag92-YpcQLk8ig89YvXIMQaKgqoMfPLsDiIgzZUCIYPkp-3G6MeDfRAVOX2LrZL2uKhE64mIXQQEWE_VlqS-FlPTB_U6EK4UPTxsb1NGK9-IxR5wmwPvlM0k3YquHfUiAflCDwzT6zlYlXrOsUmgxSiJgYob2UIN2TBeGWlcEwWgls6cWtEPsCPDIFIdT02RKSGDshQnmh906rDO33Fn7qWxuuipW6bSmrIJ-zKIW3Xm6poBhI-Vze-IerrF8vhgpCxKvTxX_l1Sxo-tGAKr0FJKG7pol8r42ZHt7i2QLRBNqkb-uzIzwU8tp7CuQB-YB1OVbIIPrHulGkRTvXr0injiulsXDy1KYruajtsmRAKaQiWccAEa-_";
 
+    private const string PackageId = "LorrolorDesktop";
+
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly JsonSerializerOptions ManifestJson = new(JsonSerializerDefaults.Web)
+    {
+        NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.Strict,
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true
+    };
     private readonly Uri baseUri;
     private readonly IUpdateSource inner;
     private readonly Func<Uri, int, Task<byte[]>> downloadMetadata;
@@ -30,7 +40,12 @@ internal sealed partial class SignedWindowsUpdateSource : IUpdateSource
         this.trustedKey = trustedKey;
     }
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string appId, string channel,
+    /// <summary>The release feed at <paramref name="baseUri"/>, trusted through the built-in release key.</summary>
+    internal static SignedWindowsUpdateSource Create(Uri baseUri)
+        => new(baseUri, new SimpleWebSource(baseUri), DownloadLimitedAsync,
+            new RSAParameters { Modulus = Base64Url(Modulus), Exponent = [1, 0, 1] });
+
+    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string? appId, string channel,
         Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
         => (await AuthenticateAsync()).Feed;
 
@@ -58,6 +73,59 @@ internal sealed partial class SignedWindowsUpdateSource : IUpdateSource
     }
 
     private Task<SignedFeed> AuthenticateAsync() => authenticated ??= AuthenticateCoreAsync();
+
+    private async Task<SignedFeed> AuthenticateCoreAsync()
+    {
+        var manifest = await downloadMetadata(new Uri(baseUri, "release.json"), MetadataLimit);
+        var signature = await downloadMetadata(new Uri(baseUri, "release.json.sig"), MetadataLimit);
+        if (!Verify(manifest, Encoding.UTF8.GetString(signature).Trim()))
+            throw new CryptographicException("Lorrolor release metadata is not signed by the release key.");
+        try
+        {
+            var release = JsonSerializer.Deserialize<ReleaseManifest>(manifest, ManifestJson)
+                ?? throw new JsonException("Empty release metadata.");
+            if (!StableVersion().IsMatch(release.Version) ||
+                release.PackageVersion != ProductReleaseVersion.PackageVersion(release.Version))
+                throw new CryptographicException("Lorrolor release metadata names an invalid version.");
+            var assets = new List<VelopackAsset>();
+            var packages = new Dictionary<string, SignedPackage>(StringComparer.Ordinal);
+            foreach (var package in release.Packages)
+            {
+                var type = package.Type switch
+                {
+                    "Full" => VelopackAssetType.Full,
+                    "Delta" => VelopackAssetType.Delta,
+                    _ => throw new CryptographicException("Lorrolor release metadata names an invalid package type.")
+                };
+                var suffix = $"-win-{package.Type.ToLowerInvariant()}.nupkg";
+                if (!PackageName().IsMatch(package.FileName) || !package.FileName.EndsWith(suffix, StringComparison.Ordinal) ||
+                    !Digest().IsMatch(package.Sha256) || package.Size < 1 ||
+                    !packages.TryAdd(package.FileName, new SignedPackage(package.Size, package.Sha256)))
+                    throw new CryptographicException("Lorrolor release metadata lists an invalid package.");
+                var version = package.FileName[(PackageId.Length + 1)..^suffix.Length];
+                if (type == VelopackAssetType.Full && version != release.PackageVersion)
+                    throw new CryptographicException("Lorrolor release metadata lists a package of another version.");
+                assets.Add(new VelopackAsset
+                {
+                    PackageId = PackageId,
+                    Version = SemanticVersion.Parse(version),
+                    Type = type,
+                    FileName = package.FileName,
+                    Size = package.Size,
+                    // Velopack compares its own upper-case digest ordinally.
+                    SHA256 = package.Sha256.ToUpperInvariant()
+                });
+            }
+            var setup = FullSetupUpdate.Validate(new FullSetupAsset(
+                new Uri(release.Setup.Url, UriKind.Absolute), release.Setup.Size, release.Setup.Sha256));
+            return new SignedFeed(release.Version, release.PackageVersion,
+                new VelopackAssetFeed { Assets = assets.ToArray() }, packages, setup);
+        }
+        catch (Exception error) when (error is JsonException or FormatException or ArgumentException)
+        {
+            throw new CryptographicException("Lorrolor release metadata is invalid.", error);
+        }
+    }
 
     private bool Verify(byte[] manifest, string signature)
     {
@@ -99,6 +167,10 @@ internal sealed partial class SignedWindowsUpdateSource : IUpdateSource
     }
 
     private sealed record SignedPackage(long Size, string Sha256);
+    private sealed record ReleaseManifest(string Version, string PackageVersion,
+        ManifestPackage[] Packages, ManifestSetup Setup);
+    private sealed record ManifestPackage(string FileName, string Type, long Size, string Sha256);
+    private sealed record ManifestSetup(string Url, long Size, string Sha256);
     private sealed record SignedFeed(string Version, string PackageVersion, VelopackAssetFeed Feed,
         Dictionary<string, SignedPackage> Packages, FullSetupAsset Setup);
 
