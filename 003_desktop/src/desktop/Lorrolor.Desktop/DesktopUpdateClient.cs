@@ -13,7 +13,6 @@ internal sealed record DesktopSetupOffer(string Version, FullSetupAsset Asset);
 /// <summary>Velopack updates from the feed named by the packaged build's DESKTOP-BUILD.json.</summary>
 internal static class DesktopUpdateClient
 {
-    private const string PackageId = "LorrolorDesktop";
     private const string Channel = "win";
 
     /// <summary>A manager on the configured feed; with no usable feed it finds no updates.</summary>
@@ -43,7 +42,7 @@ internal static class DesktopUpdateClient
     {
         if (Feed() is not { } feed) return null;
         var source = CreateSource(feed);
-        var releases = await source.GetReleaseFeed(NullVelopackLogger.Instance, PackageId, Channel, null, null).WaitAsync(token);
+        var releases = await source.GetReleaseFeed(NullVelopackLogger.Instance, SignedWindowsUpdateSource.PackageId, Channel, null, null).WaitAsync(token);
         if (releases.Assets?.Where(asset => asset.Type == VelopackAssetType.Full)
                 .MaxBy(asset => asset.Version) is not { } latest)
             return null;
@@ -65,7 +64,7 @@ internal static class DesktopUpdateClient
 
     /// <summary>The arguments that start this launch again (DesktopLaunchOptions' grammar).</summary>
     internal static string[] RestartArguments(string profile)
-        => profile == "default" ? [] : ["--profile", profile];
+        => profile == DesktopLaunchOptions.DefaultProfile ? [] : ["--profile", profile];
 
     /// <summary>Starts Velopack's uninstaller for this install.</summary>
     internal static void StartUninstaller()

@@ -16,7 +16,7 @@ internal sealed partial class SignedWindowsUpdateSource : IUpdateSource
     private const string Modulus =
         "uGQehM2A7B7skKZx7y4flEnMZllxBh8DCt4jFlXaQw6-7aXpTjAOWM2m8io-hoxbQU3Vd5ig6ftzeXl5N4rXXt-vQz_qRSD-TdSfabpuqZZiJrz7iI2FncEIBO3mkAOMU0zeXhoJTzag92-YpcQLk8ig89YvXIMQaKgqoMfPLsDiIgzZUCIYPkp-3G6MeDfRAVOX2LrZL2uKhE64mIXQQEWE_VlqS-FlPTB_U6EK4UPTxsb1NGK9-IxR5wmwPvlM0k3YquHfUiAflCDwzT6zlYlXrOsUmgxSiJgYob2UIN2TBeGWlcEwWgls6cWtEPsCPDIFIdT02RKSGDshQnmh906rDO33Fn7qWxuuipW6bSmrIJ-zKIW3Xm6poBhI-Vze-IerrF8vhgpCxKvTxX_l1Sxo-tGAKr0FJKG7pol8r42ZHt7i2QLRBNqkb-uzIzwU8tp7CuQB-YB1OVbIIPrHulGkRTvXr0injiulsXDy1KYruajtsmRAKaQiWccAEa-_";
 
-    private const string PackageId = "LorrolorDesktop";
+    internal const string PackageId = "LorrolorDesktop";
 
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly JsonSerializerOptions ManifestJson = new(JsonSerializerDefaults.Web)
