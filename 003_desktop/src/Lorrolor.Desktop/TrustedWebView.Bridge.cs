@@ -47,7 +47,6 @@ public sealed partial class TrustedWebView
                 case "localDesktopGrant":
                     string? name = String(message, "name", 120);
                     if (connection.Kind != EngineConnectionKind.Local) Reply(grant, requestId, null, "local_only");
-                    else if (WindowsDevelopmentClient.Enabled) Reply(grant, requestId, null, "unavailable");
                     else if (name is null && message.TryGetProperty("name", out JsonElement given) && given.ValueKind != JsonValueKind.Null)
                         Reply(grant, requestId, null, "invalid_request");
                     else _ = ReplyLocalDesktopGrantAsync(grant, requestId, name);
@@ -96,8 +95,7 @@ public sealed partial class TrustedWebView
         string error;
         try
         {
-            // As ConnectAsync: the development client never starts the packaged Engine.
-            if (!WindowsDevelopmentClient.Enabled && LocalEngineController.ResolveDefault(connection) is { } binding)
+            if (LocalEngineController.ResolveDefault(connection) is { } binding)
                 await LocalEngineController.EnsureAsync(binding, connection, token);
             using DesktopHandshakeClient handshake = new();
             var checkedConnection = await handshake.CheckLocalWithRetryAsync(connection, static (_, _, _) => { }, token);

@@ -60,10 +60,6 @@ internal sealed class WindowsBrowserAdapter : IDisposable
     double timeout;
     try
     {
-      if (request.Length > BrowserProtocol.MaxRequestLength)
-      {
-        return BrowserProtocol.Failure("invalid_request");
-      }
       // A clone outlives the document when a timed-out command still runs.
       using (JsonDocument document = JsonDocument.Parse(request))
       {

@@ -50,7 +50,8 @@ internal static class LocalEngineController
                 token.ThrowIfCancellationRequested();
                 var attemptWatch = Stopwatch.StartNew();
                 try { await StartHostAsync(binding, token).ConfigureAwait(false); return; }
-                catch (Exception exception) when (exception is not OperationCanceledException)
+                catch (Exception exception) when (exception is not
+                    (OperationCanceledException or LocalEnginePortConflictException))
                 {
                     failures.Add(
                         $"attempt {attempt} after {attemptWatch.ElapsedMilliseconds}ms: {exception.Message}");
