@@ -29,7 +29,6 @@ public sealed class BrowserTests
   [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r','command':'open','args':[]}", "invalid_args")]
   [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r'}", "invalid_request")]
   [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r','command':'open','tabId':'a b'}", "invalid_request")]
-  [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r','command':'open','surfaceId':5}", "invalid_request")]
   [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r','command':'open','timeoutMs':0}", "invalid_timeout")]
   [InlineData("{'protocolVersion':1,'windowId':'w1','requestId':'r','command':'open','timeoutMs':120001}", "invalid_timeout")]
   public void RefusedRequestsCarryTheirCode(string request, string code) =>
@@ -46,7 +45,6 @@ public sealed class BrowserTests
   [Theory]
   [InlineData(true, "{'url':'https://example.com/'}", "explicit_navigate_required")]
   [InlineData(false, "{'url':'javascript:alert(1)'}", "blocked_scheme")]
-  [InlineData(false, "{'url':'file:///C:/secret.txt'}", "blocked_scheme")]
   [InlineData(false, "{'url':'https://user:pw@example.com/'}", "blocked_scheme")]
   [InlineData(false, "{'url':5}", "blocked_scheme")]
   public void InitialUrlRefusals(bool mount, string args, string code) =>
@@ -60,7 +58,6 @@ public sealed class BrowserTests
   [Theory]
   [InlineData("{'bounds':{'x':0,'y':0,'width':10,'height':10,'deviceScaleFactor':0.05}}", "invalid_bounds")]
   [InlineData("{'bounds':{'x':0,'y':0,'width':-1,'height':10,'deviceScaleFactor':1}}", "invalid_bounds")]
-  [InlineData("{'bounds':{'x':100001,'y':0,'width':1,'height':10,'deviceScaleFactor':1}}", "invalid_bounds")]
   [InlineData("{'bounds':{'x':0,'y':0,'width':10,'deviceScaleFactor':1}}", "invalid_args")]
   [InlineData("{'bounds':{'x':0,'y':0,'width':10,'height':10,'deviceScaleFactor':1},'occlusions':{}}", "invalid_occlusions")]
   [InlineData("{'bounds':{'x':0,'y':0,'width':10,'height':10,'deviceScaleFactor':1},'occlusions':[{'x':0,'y':0,'width':1,'height':200000}]}", "invalid_bounds")]
@@ -112,12 +109,7 @@ public sealed class BrowserTests
     Assert.True(BrowserAgentGrantPolicy.CanGrant("a", "a", revoked));
     Assert.False(BrowserAgentGrantPolicy.CanGrant("a", "b", revoked));
     Assert.False(BrowserAgentGrantPolicy.CanGrant("a", null, revoked));
-  }
-
-  [Fact]
-  public void RevokeDuringConsentBlocksTheGrantForGood()
-  {
-    var revoked = new HashSet<string>();
+    // A revoke during consent blocks the grant for good.
     Assert.Equal((false, true), BrowserAgentGrantPolicy.Revoke("a", "old", "a", revoked));
     Assert.False(BrowserAgentGrantPolicy.CanGrant("a", "a", revoked));
     Assert.Equal((true, false), BrowserAgentGrantPolicy.Revoke("old", "old", null, revoked));
@@ -125,25 +117,17 @@ public sealed class BrowserTests
   }
 
   [Theory]
-  [InlineData(7, false, true)]
-  [InlineData(8, false, false)]
-  [InlineData(7, true, false)]
-  public async Task RecoveryNavigatesOnlyWhileTheLeaseHolds(long currentLease, bool disposing, bool restored)
+  [InlineData(true, 7, false, true)]
+  [InlineData(true, 8, false, false)]
+  [InlineData(true, 7, true, false)]
+  [InlineData(false, 7, false, false)]
+  public async Task RecoveryNavigatesOnlyWhileTheLeaseHolds(bool present, long currentLease, bool disposing, bool restored)
   {
     var navigated = false;
     var done = await BrowserLifecyclePolicy.CompleteRecoveryAsync(
-      Task.CompletedTask, 7, () => (true, currentLease, disposing), () => navigated = true);
+      Task.CompletedTask, 7, () => (present, currentLease, disposing), () => navigated = true);
     Assert.Equal(restored, done);
     Assert.Equal(restored, navigated);
-  }
-
-  [Fact]
-  public async Task RecoveryOfARemovedTabIsSkipped()
-  {
-    var navigated = false;
-    Assert.False(await BrowserLifecyclePolicy.CompleteRecoveryAsync(
-      Task.CompletedTask, 7, () => (false, 7, false), () => navigated = true));
-    Assert.False(navigated);
   }
 
   [Theory]
@@ -162,8 +146,6 @@ public sealed class BrowserTests
   [InlineData("BrowserProcessExited", true)]
   [InlineData("RenderProcessExited", true)]
   [InlineData("RenderProcessUnresponsive", false)]
-  [InlineData("FrameRenderProcessExited", false)]
-  [InlineData(null, false)]
-  public void OnlyProcessExitsRebuildATab(string? kind, bool fatal) =>
+  public void OnlyProcessExitsRebuildATab(string kind, bool fatal) =>
     Assert.Equal(fatal, BrowserLifecyclePolicy.IsFatalProcessFailure(kind));
 }

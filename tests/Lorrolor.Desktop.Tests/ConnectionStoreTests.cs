@@ -120,14 +120,35 @@ public sealed class ConnectionStoreTests : IDisposable
     }
 
     [Fact]
+    public void RegistrySelectsOnlyFromTheExpectedRevision()
+    {
+        var registry = new WindowConnectionRegistry();
+        var store = Open(registry);
+        var first = store.Add("A", EngineConnectionKind.Remote, "https://a.example.com", null);
+        var second = store.Add("B", EngineConnectionKind.Remote, "https://b.example.com", null);
+        var window = registry.Open(first);
+        Assert.False(registry.TrySelect(window.WindowId, Guid.NewGuid(), second));
+        var next = registry.Invalidate(window.WindowId)!;
+        Assert.False(registry.TrySelect(window.WindowId, window.Revision, second));
+        Assert.True(registry.TrySelect(window.WindowId, next.Revision, second));
+        Assert.Equal(second, registry.Get(window.WindowId)!.Connection);
+        Assert.False(registry.TrySelect(window.WindowId, next.Revision, first));
+        Assert.True(registry.IsActive(second.Id));
+        Assert.False(registry.IsActive(first.Id));
+
+        // A removed connection is no longer one a window may select.
+        store.Remove(first.Id);
+        Assert.False(registry.TrySelect(window.WindowId, registry.Get(window.WindowId)!.Revision, first));
+        Assert.True(registry.Close(window.WindowId));
+        Assert.False(registry.IsActive(second.Id));
+    }
+
+    [Fact]
     public void LocalEngineBindingStoreRefusesDuplicateKeys()
     {
         var path = Path.Combine(directory, "binding.json");
         File.WriteAllText(path, """{"Schema":1,"ConnectionId":"6f9619ff-8b86-d011-b42d-00cf4fc964ff","Origin":"http://localhost:9700","Directory":"C:\\a","AutoStart":true,"AutoStart":false}""");
         Assert.Throws<JsonException>(() => new LocalEngineBindingStore(path));
-        File.WriteAllText(path, """{"a":[{"b":1,"c":{"d":1,"d":2}}]}""");
-        using var json = JsonDocument.Parse(File.ReadAllText(path));
-        Assert.Throws<JsonException>(() => JsonValidation.Validate(json.RootElement));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Text;
 using Lorrolor.Desktop.Core;
 using Xunit;
 
@@ -32,7 +31,6 @@ public sealed class CoreRulesTests
     [InlineData("HTTPS://ENGINE.example.com:443/", true, true)]
     [InlineData("https://engine.example.com/app", false, false)]
     [InlineData("https://engine.example.com:8443/app", true, false)]
-    [InlineData("http://engine.example.com/app", true, false)]
     [InlineData("https://u:p@engine.example.com/app", true, false)]
     [InlineData("https://engine.example.com\\@evil.example/", true, false)]
     public void OriginAllowsBridgeOnlyForItsOwnTopDocument(string source, bool mainFrame, bool expected) =>
@@ -53,18 +51,24 @@ public sealed class CoreRulesTests
     [Fact]
     public void OperationLogKeepsRoomForErrorsWithinItsBound()
     {
-        var output = new StringWriter();
-        using (var log = new OperationLog(output))
+        var directory = Directory.CreateTempSubdirectory("lorrolor-log-").FullName;
+        try
         {
-            for (var i = 0; i < 300; i++) log.Write("routine", new string('r', 4000));
-            log.Failure("final", new InvalidOperationException("secret=abc broke"));
+            string path;
+            using (var log = new OperationLog(directory, "startup"))
+            {
+                path = log.FilePath;
+                for (var i = 0; i < 300; i++) log.Write("routine", new string('r', 4000));
+                log.Failure("final", new InvalidOperationException("secret=abc broke"));
+            }
+            var lines = File.ReadAllLines(path);
+            Assert.True(new FileInfo(path).Length <= OperationLog.MaxBytes);
+            Assert.Single(lines, l => l.Contains("\"output-truncated\""));
+            Assert.Contains("InvalidOperationException", lines[^2]);
+            Assert.DoesNotContain("abc", lines[^2]);
+            Assert.Contains("\"end\"", lines[^1]);
         }
-        var lines = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.True(Encoding.UTF8.GetByteCount(output.ToString()) <= OperationLog.MaxBytes);
-        Assert.Single(lines, l => l.Contains("\"output-truncated\""));
-        Assert.Contains("InvalidOperationException", lines[^2]);
-        Assert.DoesNotContain("abc", lines[^2]);
-        Assert.Contains("\"end\"", lines[^1]);
+        finally { Directory.Delete(directory, true); }
     }
 
     [Fact]
@@ -102,30 +106,6 @@ public sealed class CoreRulesTests
             Assert.Equal(["keep", "tmp_short"], Directory.GetDirectories(temp).Select(Path.GetFileName).Order());
         }
         finally { Directory.Delete(packages, true); }
-    }
-
-    [Fact]
-    public void RegistrySelectsOnlyFromTheExpectedRevision()
-    {
-        var registry = new WindowConnectionRegistry();
-        var first = EngineConnection.Create("A", EngineConnectionKind.Remote, "https://a.example.com");
-        var second = EngineConnection.Create("B", EngineConnectionKind.Remote, "https://b.example.com");
-        var window = registry.Open(first);
-        Assert.False(registry.TrySelect(window.WindowId, Guid.NewGuid(), second));
-        var next = registry.Invalidate(window.WindowId)!;
-        Assert.False(registry.TrySelect(window.WindowId, window.Revision, second));
-        Assert.True(registry.TrySelect(window.WindowId, next.Revision, second));
-        Assert.Equal(second, registry.Get(window.WindowId)!.Connection);
-        Assert.False(registry.TrySelect(window.WindowId, next.Revision, first));
-        Assert.True(registry.IsActive(second.Id));
-        Assert.False(registry.IsActive(first.Id));
-
-        registry.SetKnownConnections([second]);
-        var current = registry.Get(window.WindowId)!.Revision;
-        Assert.False(registry.TrySelect(window.WindowId, current, first));
-        Assert.Throws<InvalidOperationException>(() => registry.Open(first));
-        Assert.True(registry.Close(window.WindowId));
-        Assert.False(registry.IsActive(second.Id));
     }
 
     [Fact]

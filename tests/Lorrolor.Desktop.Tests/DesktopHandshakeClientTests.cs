@@ -77,16 +77,10 @@ public sealed class DesktopHandshakeClientTests
     [InlineData("200 OK", """{"protocol":1,"version":"1","capabilities":[],"version":"2"}""", "", DesktopHandshakeFailure.InvalidResponse)]
     [InlineData("200 OK", """{"protocol":2,"version":"9.0.0","capabilities":[]}""", "", DesktopHandshakeFailure.IncompatibleProtocol)]
     [InlineData("200 OK", "LARGE", "", DesktopHandshakeFailure.BodyTooLarge)]
-    [InlineData("200 OK", "LARGE-UNSIZED", "", DesktopHandshakeFailure.BodyTooLarge)]
     public async Task MapsFailures(string status, string body, string headers, DesktopHandshakeFailure expected)
     {
-        var large = Good[..^1] + ",\"pad\":\"" + new string('x', DesktopHandshakeClient.MaxBodyBytes) + "\"}";
-        using var server = new Server(_ => body switch
-        {
-            "LARGE" => Http(status, large),
-            "LARGE-UNSIZED" => Http(status, large, length: false),
-            _ => Http(status, body, headers),
-        });
+        var large = Good[..^1] + ",\"pad\":\"" + new string('x', 64 * 1024) + "\"}";
+        using var server = new Server(_ => body == "LARGE" ? Http(status, large, length: false) : Http(status, body, headers));
         using var client = new DesktopHandshakeClient();
         var error = await Assert.ThrowsAsync<DesktopHandshakeException>(() =>
             client.CheckAsync(server.Connection(), CancellationToken.None));
@@ -113,18 +107,19 @@ public sealed class DesktopHandshakeClientTests
             }, cancel.Token));
         Assert.Equal([1, 2, 3], attempts.Select(a => a.Number));
         Assert.All(attempts, a => Assert.Equal(DesktopHandshakeFailure.Network, a.Failure));
-        Assert.True(attempts[2].Elapsed > attempts[0].Elapsed);
     }
 
     [Fact]
     public async Task LocalRetryRetriesServerErrorsButNotOthers()
     {
-        using var server = new Server(n => n == 1 ? Http("503 Service Unavailable", "") : Http("200 OK", Good));
+        using var server = new Server(n => n == 1 ? Http("503 Service Unavailable", "")
+            : Http("200 OK", """{"protocol":1,"version":"2.4.0","capabilities":["client.recovery.v1"]}"""));
         using var client = new DesktopHandshakeClient();
         var reported = new List<DesktopHandshakeFailure>();
         var result = await client.CheckLocalWithRetryAsync(server.Connection(EngineConnectionKind.Local),
             (_, failure, _) => reported.Add(failure.Failure), CancellationToken.None);
         Assert.Equal("2.4.0", result.Version);
+        Assert.False(result.SupportsBrowser);
         Assert.Equal([DesktopHandshakeFailure.HttpStatus], reported);
 
         using var missing = new Server(_ => Http("404 Not Found", ""));

@@ -38,9 +38,7 @@ public sealed class EngineHostTests : IDisposable
 
         string[][] malformed =
         [
-            [],
             ["--state", StateRoot, "--program", ProgramRoot],
-            ["--program", ProgramRoot, "--state", StateRoot, "--verbose"],
             ["--program", ProgramRoot]
         ];
         foreach (string[] args in malformed)

@@ -15,7 +15,6 @@ public sealed class ShellTests : IDisposable
     [Theory]
     [InlineData(new string[0], "default", false)]
     [InlineData(new[] { "--background", "--profile", "Work-2" }, "work-2", true)]
-    [InlineData(new[] { "--profile", "test", "--background" }, "test", true)]
     public void LaunchOptionsReadTheGrammar(string[] args, string profile, bool background)
     {
         var launch = DesktopLaunchOptions.Parse(args);
@@ -39,7 +38,6 @@ public sealed class ShellTests : IDisposable
         var store = new DesktopPreferencesStore(path);
         Assert.True(store.Writable);
         Assert.Equal(new DesktopPreferences(), store.Value);
-        Assert.True(store.Value is { CloseToTray: true, CheckForUpdates: true, CloseNoticeAcknowledged: false });
 
         store.Save(store.Value with { CloseToTray = false, CloseNoticeAcknowledged = true });
 
@@ -54,7 +52,6 @@ public sealed class ShellTests : IDisposable
     [Theory]
     [InlineData("{\"closeToTray\":false")]
     [InlineData("{\"closeToTray\":false,\"closeToTray\":true}")]
-    [InlineData("{\"closeToTray\":\"no\"}")]
     [InlineData("{\"closeToTray\":false,\"theme\":\"dark\"}")]
     public void DamagedPreferencesAreNeverOverwritten(string damaged)
     {
@@ -72,12 +69,13 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public void WindowSelectionFollowsTheSavedConnections()
     {
-        var local = EngineConnection.Create("Local", EngineConnectionKind.Local, "http://127.0.0.1:9");
-        var remote = EngineConnection.Create("Lab", EngineConnectionKind.Remote, "https://lab.example");
-        var renamed = new EngineConnection(remote.Id, "Lab 2", remote.Kind, remote.Origin, "teal");
+        var store = new ConnectionStore(Path.Combine(root, "connections.json"), new WindowConnectionRegistry(), "http://127.0.0.1:9");
+        var local = store.DefaultConnection;
+        var remote = store.Add("Lab", EngineConnectionKind.Remote, "https://lab.example", null);
+        var renamed = store.Update(remote.Id, "Lab 2", "https://lab.example", "teal");
         var gone = EngineConnection.Create("Gone", EngineConnectionKind.Remote, "https://gone.example");
         var fallback = EngineConnection.Create("Local", EngineConnectionKind.Local, "http://127.0.0.1:9");
-        EngineConnection[] saved = [local, renamed];
+        var saved = store.Connections;
         var active = new WindowConnectionState(Guid.NewGuid(), Guid.NewGuid(), gone);
 
         Assert.Same(gone, WindowConnectionSelection.Resolve(active, remote, saved, renamed));

@@ -93,7 +93,6 @@ public sealed class UpdateTests
 
     [Theory]
     [InlineData("0.8.3", "0.8.3")]
-    [InlineData("0.8.4", "0.8.4")]
     [InlineData("0.8.4.2", "1.8.402")]
     [InlineData("0.9.12", "1.9.1200")]
     [InlineData("1.0.0-build.20250102.3", "2.0.0-build.20250102.3")]

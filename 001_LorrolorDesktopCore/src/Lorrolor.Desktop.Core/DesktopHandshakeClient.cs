@@ -18,7 +18,7 @@ public sealed class DesktopHandshakeException(DesktopHandshakeFailure failure, s
 /// <summary>Checks that an origin serves a compatible Lorrolor Engine.</summary>
 public sealed class DesktopHandshakeClient : IDisposable
 {
-    public const int MaxBodyBytes = 64 * 1024;
+    const int MaxBodyBytes = 64 * 1024;
     const string HandshakePath = "/api/lorrolor/desktop/handshake";
     static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
     static readonly TimeSpan LocalRetryLimit = TimeSpan.FromSeconds(30);
