@@ -254,6 +254,7 @@ public sealed class MainWindow : Window
                 var proceed = NativeDialog.Confirm(owner, T, "switchTitle",
                     T["switchWarning"], "continue");
                 if (!proceed) {
+                    ScheduleRecovery();
                     return "cancelled";
                 }
             } finally {

@@ -478,7 +478,9 @@ public sealed partial class TrustedWebView : IDisposable
         {
             using Process? process = Process.Start(start);
             if (process is null) return null;
+            process.BeginErrorReadLine();
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(25));
+            using CancellationTokenRegistration stop = timeout.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             string output = await process.StandardOutput.ReadToEndAsync(timeout.Token);
             await process.WaitForExitAsync(timeout.Token);
             if (process.ExitCode != 0 || output.Length > 1024) return null;

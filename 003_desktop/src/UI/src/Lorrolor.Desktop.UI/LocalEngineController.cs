@@ -107,6 +107,11 @@ internal static class LocalEngineController
             hostOutput = host.StandardOutput.ReadToEndAsync();
             hostError = DrainHostErrorsAsync(host.StandardError, binding.Directory);
         }
+        catch (OperationCanceledException exception) when (!token.IsCancellationRequested)
+        {
+            ForceStop(); DisposeHost();
+            throw new IOException("Lorrolor EngineHost did not start in time.", exception);
+        }
         catch { ForceStop(); DisposeHost(); throw; }
     }
 
