@@ -16,7 +16,7 @@ public sealed class LocalizationTests : IDisposable
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(directory.FullName, "LorrolorDesktop.slnx")))
             directory = directory.Parent ?? throw new DirectoryNotFoundException("LorrolorDesktop.slnx");
-        return string.Join("\n", Directory.EnumerateFiles(Path.Combine(directory.FullName, "003_desktop", "src"), "*.cs",
+        return string.Join("\n", Directory.EnumerateFiles(Path.Combine(directory.FullName, "src", "Lorrolor.Desktop"), "*.cs",
             SearchOption.AllDirectories).Select(File.ReadAllText));
     }
 
