@@ -34,7 +34,7 @@ public partial class App
     private OperationLog? startupLog;
 
     public string DataRoot { get; private set; } = "";
-    internal string LaunchProfile { get; private set; } = "default";
+    internal string LaunchProfile { get; private set; } = DesktopLaunchOptions.DefaultProfile;
     public ConnectionStore? Store { get; private set; }
     public WindowConnectionRegistry Registry { get; } = new();
     public Localization Text { get; private set; } = null!;
@@ -102,7 +102,7 @@ public partial class App
         try
         {
             launch = WindowsDevelopmentClient.Enabled
-                ? new DesktopLaunchOptions("default", false)
+                ? new DesktopLaunchOptions(DesktopLaunchOptions.DefaultProfile, false)
                 : DesktopLaunchOptions.Parse(e.Args);
         }
         catch (ArgumentException error)
@@ -120,11 +120,11 @@ public partial class App
         Autostart = new DesktopAutostart(launch);
         activation = new DesktopActivation(DataRoot);
         startupLog?.Write("desktop-activation");
-        var processLockState = 0;
+        var otherInstance = false;
         try { Directory.CreateDirectory(DataRoot); processLock = new FileStream(Path.Combine(DataRoot, "desktop-instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-        catch (IOException) { processLockState = 1; }
+        catch (IOException) { otherInstance = true; }
         catch (UnauthorizedAccessException) { NativeDialog.Notice(Text, "settingsError"); Shutdown(); return; }
-        if (processLockState == 1)
+        if (otherInstance)
         {
             if (!await activation.WakeAsync()) NativeDialog.Notice(Text, "alreadyRunning");
             Shutdown();
@@ -155,8 +155,7 @@ public partial class App
         var packages = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "packages"));
         for (var attempt = 0; attempt < 3 && !quitting && !updateCleanupLifetime.IsCancellationRequested; attempt++)
         {
-            int removed;
-            if (VelopackCacheCleanup.TryClean(packages, out removed) &
+            if (VelopackCacheCleanup.TryClean(packages, out var removed) &
                 DesktopUpdateClient.CleanupInteractiveSetups(DataRoot))
             {
                 if (removed > 0) startupLog?.Write("update-temp-cleanup", $"removed={removed}");
@@ -196,7 +195,7 @@ public partial class App
 
         try
         {
-            Store = new ConnectionStore(Path.Combine(DataRoot, "connections.json"), Registry, "http://localhost:9700");
+            Store = new ConnectionStore(Path.Combine(DataRoot, "connections.json"), Registry, EngineOrigin.DefaultLocalOrigin);
             NotifyStoreChanged();
             return true;
         }
@@ -210,7 +209,7 @@ public partial class App
     public EngineConnection InitialConnection =>
         WindowsDevelopmentClient.Policy?.Connection ??
         Store?.DefaultConnection ??
-        (fallback ??= EngineConnection.Create("Local", EngineConnectionKind.Local, "http://localhost:9700", null));
+        (fallback ??= EngineConnection.Create("Local", EngineConnectionKind.Local, EngineOrigin.DefaultLocalOrigin, null));
 
     public void OpenWindow(EngineConnection? connection = null, bool compact = false)
     {

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
@@ -97,8 +96,7 @@ public sealed class ConnectionManagerWindow : Window
             {
                 if (item.Tag is string name)
                 {
-                    var panel = item.Content as StackPanel;
-                    if (panel is not null)
+                    if (item.Content is StackPanel panel)
                     {
                         panel.Children.OfType<TextBlock>().Last().Text = T["color-" + name];
                         AutomationProperties.SetName(item, T["color-" + name]);
@@ -155,7 +153,7 @@ public sealed class ConnectionManagerWindow : Window
         }
         DockPanel.SetDock(commands, Dock.Right);
         actions.Children.Add(commands);
-        if (isEditor == false)
+        if (!isEditor)
         {
             Add(actions, "newConnection", () => Edit(null), !app.SettingsUnavailable).HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         }
@@ -222,7 +220,7 @@ public sealed class ConnectionManagerWindow : Window
         }
         foreach (var c in controls)
         {
-            c.IsEnabled = c.IsEnabled && busy == false;
+            c.IsEnabled = c.IsEnabled && !busy;
         }
     }
 

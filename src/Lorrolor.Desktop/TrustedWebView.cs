@@ -1,11 +1,8 @@
 using System.Diagnostics;
-using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Authentication.ExtendedProtection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
@@ -16,10 +13,6 @@ using Lorrolor.Desktop.Browser;
 using Lorrolor.Desktop.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Application = System.Windows.Application;
-using Message = System.Windows.MessageBox;
-using Panel = System.Windows.Controls.Panel;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace Lorrolor.Desktop;
 
@@ -110,8 +103,7 @@ public sealed partial class TrustedWebView : IDisposable
         string source = await reader.ReadToEndAsync(token);
         string version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
         string config = JsonSerializer.Serialize(new { origin = connection.Origin.Value, nonce, windowId = windowId.ToString(), version, mode = connection.Kind == EngineConnectionKind.Local ? "local" : "remote", presentationMode = compact ? "compact" : "standard", browser = browserAvailable });
-        string registration = await web.AddScriptToExecuteOnDocumentCreatedAsync(source.Replace("__LORROLOR_CONFIG__", config, StringComparison.Ordinal)).WaitAsync(token);
-        this.registration = registration;
+        registration = await web.AddScriptToExecuteOnDocumentCreatedAsync(source.Replace("__LORROLOR_CONFIG__", config, StringComparison.Ordinal)).WaitAsync(token);
     }
 
     public async Task LoadAsync(CancellationToken token, string? pageUrl = null)
@@ -448,13 +440,13 @@ public sealed partial class TrustedWebView : IDisposable
     {
         try
         {
-            _ = owner.Dispatcher.BeginInvoke((Action)(() => CloseDownloadPopup(popup)));
+            _ = owner.Dispatcher.BeginInvoke(() => CloseDownloadPopup(popup));
         }
         catch (InvalidOperationException) { }
     }
     private void QueueDownloadFailure()
     {
-        try { _ = owner.Dispatcher.BeginInvoke((Action)(() => { if (!disposed && owner.IsCurrent(this)) owner.DownloadFailed(); })); }
+        try { _ = owner.Dispatcher.BeginInvoke(() => { if (!disposed && owner.IsCurrent(this)) owner.DownloadFailed(); }); }
         catch (InvalidOperationException) { }
     }
     private static async Task<string?> MintLocalDesktopGrantAsync(string? name)
