@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Lorrolor.Desktop.Core;
 
 namespace Lorrolor.Desktop;
 
@@ -29,7 +28,7 @@ internal sealed class DesktopSettingsWindow : Window
         var header = new TextBlock
         {
             Text = t.ConnectionMode == DesktopConnectionMode.Remote
-                ? t.Format("settingsRemoteHeader", t.AuthHost ?? t["unknownTechnicalHost"])
+                ? t.Format("settingsRemoteHeader", t.RemoteHost ?? t["unknownTechnicalHost"])
                 : t["settingsHeader"],
             Margin = new Thickness(0, 0, 0, 12)
         };

@@ -172,9 +172,9 @@ internal static partial class FullSetupUpdate
             {
                 try
                 {
-                    var busy = SetupName().IsMatch(Path.GetFileName(path))
+                    var setupFile = SetupName().IsMatch(Path.GetFileName(path))
                         || SetupDownloadName().IsMatch(Path.GetFileName(path));
-                    if (!busy || (File.GetAttributes(path)
+                    if (!setupFile || (File.GetAttributes(path)
                             & FileAttributes.ReparsePoint) != 0)
                         continue;
                     File.Delete(path);

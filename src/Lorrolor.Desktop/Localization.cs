@@ -17,7 +17,7 @@ public sealed class Localization
     public event Action? Changed;
     public string Locale { get; private set; }
     public DesktopConnectionMode ConnectionMode { get; set; }
-    public string? AuthHost { get; set; }
+    public string? RemoteHost { get; set; }
     public Localization(string dataRoot)
     {
         preferencePath = Path.Combine(dataRoot, "locale.txt");

@@ -97,12 +97,12 @@ public sealed class MainWindow : Window
         System.Windows.Automation.AutomationProperties.SetAutomationId(toolsMenu, "DesktopToolsMenu");
         System.Windows.Automation.AutomationProperties.SetAutomationId(uninstall, "DesktopUninstall");
         DockPanel.SetDock(menuBar, Dock.Top);
-        var titlebar = new DockPanel();
-        DockPanel.SetDock(titlebar, Dock.Top);
+        var menuRow = new DockPanel();
+        DockPanel.SetDock(menuRow, Dock.Top);
         DockPanel.SetDock(connectionPicker, Dock.Right);
-        titlebar.Children.Add(connectionPicker);
-        titlebar.Children.Add(menuBar);
-        root.Children.Add(titlebar);
+        menuRow.Children.Add(connectionPicker);
+        menuRow.Children.Add(menuBar);
+        root.Children.Add(menuRow);
         recovery.Children.Add(new TextBlock
         {
             Text = "Lorrolor", FontSize = 14, FontWeight = FontWeights.SemiBold,
@@ -144,7 +144,7 @@ public sealed class MainWindow : Window
             // The settings header names the remote Engine this window is connected to.
             var remote = Connection.Kind == EngineConnectionKind.Remote;
             T.ConnectionMode = remote ? DesktopConnectionMode.Remote : DesktopConnectionMode.Local;
-            T.AuthHost = remote ? Connection.Origin.Uri.Host : null;
+            T.RemoteHost = remote ? Connection.Origin.Uri.Host : null;
             app.ShowDesktopSettings();
         };
         quit.Click += (_, _) => app.Quit();
