@@ -32,7 +32,7 @@ internal sealed class DesktopSettingsWindow : Window
                 : t["settingsHeader"],
             Margin = new Thickness(0, 0, 0, 12)
         };
-        var inspector = new TextBlock { Text = t["launchAtStartupInspector"], Margin = new Thickness(0, 0, 0, 12) };
+        var startupHint = new TextBlock { Text = t["launchAtStartupInspector"], Margin = new Thickness(0, 0, 0, 12) };
         var startup = new CheckBox
         {
             Content = t["launchAtStartup"],
@@ -40,7 +40,7 @@ internal sealed class DesktopSettingsWindow : Window
             IsEnabled = autostart.IsSupported,
             ToolTip = autostart.IsSupported ? null : autostart.UnsupportedReason
         };
-        var close = new CheckBox
+        var closeToTray = new CheckBox
         {
             Content = t["closeToTray"],
             IsChecked = preferences.Value.CloseToTray,
@@ -55,9 +55,9 @@ internal sealed class DesktopSettingsWindow : Window
         var initialStartup = startup.IsChecked == true;
 
         panel.Children.Add(header);
-        panel.Children.Add(inspector);
+        panel.Children.Add(startupHint);
         panel.Children.Add(startup);
-        panel.Children.Add(close);
+        panel.Children.Add(closeToTray);
         panel.Children.Add(automaticUpdates);
 
         var language = new ComboBox
@@ -114,7 +114,7 @@ internal sealed class DesktopSettingsWindow : Window
                 var previous = preferences.Value;
                 preferences.Save(previous with
                 {
-                    CloseToTray = close.IsChecked == true,
+                    CloseToTray = closeToTray.IsChecked == true,
                     CheckForUpdates = automaticUpdates.IsChecked == true
                 });
                 try
